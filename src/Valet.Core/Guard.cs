@@ -169,7 +169,7 @@ public static class Guard
         {
             if (s.Kind is "move" or "copy" || (s.Kind == "extract" && (s.Target?.Length ?? 0) > 0))
             {
-                var problem = Template.Problem(s.Target!, allowName: true);
+                var problem = Template.Problem(s.Target!, isFolder: true);
                 if (problem is not null) return problem;
 
                 var statically = Template.StaticPrefix(s.Target!);
@@ -183,7 +183,7 @@ public static class Guard
 
             if (s.Kind == "rename")
             {
-                var problem = Template.Problem(s.Target!, allowName: false);
+                var problem = Template.Problem(s.Target!, isFolder: false);
                 if (problem is not null) return problem;
             }
 
@@ -202,7 +202,7 @@ public static class Guard
         {
             if (c.Text.Trim().Length > 0)
             {
-                var problem = Template.Problem(c.Text, allowName: true);
+                var problem = Template.Problem(c.Text, isFolder: true);
                 if (problem is not null) return "The folder to compare with for duplicates: " + problem;
             }
             else if (!rule.Steps.Any(s => s.Kind is "move" or "copy"))

@@ -7,7 +7,7 @@ namespace Valet.Core;
 /// <summary>
 /// One thing in the plan: either to do, waiting for its time, wants a person, or nothing at all.
 /// </summary>
-public sealed class PlanItem
+public sealed partial class PlanItem
 {
     public const int Act = 0, Wait = 1, Problem = 2, Nothing = 3;
 

@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using System.Windows.Threading;
 using Microsoft.Data.Sqlite;
 using Microsoft.Win32;
 
@@ -303,7 +302,7 @@ CREATE TABLE IF NOT EXISTS state (key TEXT PRIMARY KEY, value TEXT NOT NULL);");
             return SeenAll().TryGetValue(path, out var v) ? v : null;
     }
 
-    public void SetSeen(string path, long arrived, int review)
+    public void SetSeen(string path, long arrived, int review = 0)
     {
         lock (_gate)
         {

@@ -313,19 +313,19 @@ public sealed class Engine : IDisposable
 
     /// <summary>When Valet first noticed this file, and its remembered review state. The caller may pass a map it
     /// read in one query; without one the file is looked up on its own.</summary>
-    DateTime ArrivalOf(string path, IReadOnlyDictionary<string, (long Created, int Review)>? seen, out int review)
+    DateTime ArrivalOf(string path, IReadOnlyDictionary<string, (long Arrived, int Review)>? seen, out int review)
     {
         review = 0;
         if (seen is not null)
         {
             if (!seen.TryGetValue(path, out var s)) return DateTime.MinValue;
             review = s.Review;
-            return Fmt.Utc(s.Created);
+            return Fmt.Utc(s.Arrived);
         }
         var one = _db.SeenOne(path);
         if (one is null) return DateTime.MinValue;
         review = one.Value.Review;
-        return Fmt.Utc(one.Value.Created);
+        return Fmt.Utc(one.Value.Arrived);
     }
 
     void Sweep()
@@ -465,11 +465,11 @@ public sealed class Engine : IDisposable
                     foreach (var it in r.Items)
                         switch (it.Verdict)
                         {
-                            case Verdict.Auto: auto.Add(it); break;
-                            case Verdict.Wait:
+                            case PlanItem.Act: auto.Add(it); break;
+                            case PlanItem.Wait:
                                 if (it.DueUtc <= _nextSweep) lock (_queue) if (_queue.TryGetValue(path, out var l)) { l.Due = it.DueUtc.AddMilliseconds(30); moved = true; }
                                 break;
-                            case Verdict.Ask: any |= Exec.Report(it, it.Reason); break;
+                            case PlanItem.Problem: any |= Exec.Report(it, it.Reason); break;
                         }
                     if (!moved) lock (_queue) _queue.Remove(path);
                 }
@@ -537,12 +537,12 @@ public sealed class Engine : IDisposable
         foreach (var f in files)
         {
             var r = Planner.Look(w, f, new Overlay(), onlyRule, ignoreHandled);
-            if (r.Items.Any(i => i.Verdict == Verdict.Auto) && !Fs.Free(f.Path))
+            if (r.Items.Any(i => i.Verdict == PlanItem.Act) && !Fs.Free(f.Path))
             {
                 // Use it now and someone's software fails or gets damaged; leave it and it is tried again later.
                 r.Skip = BusyReason; r.Items.Clear(); reports.Add(r); continue;
             }
-            var read = !overlay.Empty || r.Items.Any(i => i.Verdict is Verdict.Auto or Verdict.Already);
+            var read = !overlay.Empty || r.Items.Any(i => i.Verdict is PlanItem.Act or PlanItem.Nothing);
             reports.Add(read ? Planner.Look(w, f, overlay, onlyRule, ignoreHandled) : r);
         }
         return reports;
@@ -614,7 +614,7 @@ public sealed class Engine : IDisposable
             Busy = true;
             try
             {
-                foreach (var item in items.Where(i => i.Verdict == Verdict.Auto))
+                foreach (var item in items.Where(i => i.Verdict == PlanItem.Act))
                 {
                     if (_stop) break;
                     // Check, not just once up front: a licence that lapses mid-run stops at the next file.
@@ -653,7 +653,7 @@ public sealed class Engine : IDisposable
                 if (folder is not null)
                     foreach (var r in Survey(folder, group.Key.RuleId, paths, ignoreHandled: false))
                     {
-                        var go = r.Items.Where(i => i.Verdict == Verdict.Auto).ToList();
+                        var go = r.Items.Where(i => i.Verdict == PlanItem.Act).ToList();
                         if (go.Count > 0) items.AddRange(go);
                         else report.Left.Add((r.Facts.Path, r.Verdict));
                     }

@@ -65,7 +65,7 @@ public sealed class Executor(Db db)
             RuleName = item.RuleName,
             Kind = "problem",
             Src = item.Path,
-            State = LogState.Problem,
+            State = LogEntry.Problem,
             Note = problem,
         });
         return true;
@@ -74,7 +74,7 @@ public sealed class Executor(Db db)
     public Outcome Run(PlanItem item)
     {
         var outcome = new Outcome { FinalPath = item.Path };
-        if (item.Verdict != PlanVerdict.OK) return outcome;
+        if (item.Verdict != PlanItem.Act) return outcome;
 
         var facts = Facts.Read(item.Path);
         if (facts is null)
@@ -128,7 +128,7 @@ public sealed class Executor(Db db)
             db.AddLog(e);
             outcome.Acted = true;
         }
-        static LogEntry Info(LogEntry e) { e.State = LogState.Info; return e; }
+        static LogEntry Info(LogEntry e) { e.State = LogEntry.Info; return e; }
 
         var stop = false;
         foreach (var step in item.Steps)

@@ -20,8 +20,8 @@ public static class Undo
     /// <summary>Why this entry cannot be undone, or <b>null</b> when it can.</summary>
     public static string? Problem(LogEntry e)
     {
-        if (e.State == LogState.Undone) return "It has already been undone.";
-        if (e.State != LogState.OK) return "There is nothing to undo: this entry did not change any file.";
+        if (e.State == LogEntry.Undone) return "It has already been undone.";
+        if (e.State != LogEntry.Done) return "There is nothing to undo: this entry did not change any file.";
 
         switch (e.Kind)
         {
@@ -65,7 +65,7 @@ public static class Undo
     /// Every entry of the same run from this one on that still stands.
     /// </summary>
     public static List<LogEntry> Chain(Db db, LogEntry e)
-        => db.LogRun(e.Run).Where(x => x.Id >= e.Id && x.State == LogState.OK).ToList();
+        => db.LogRun(e.Run).Where(x => x.Id >= e.Id && x.State == LogEntry.Done).ToList();
 
     /// <summary>
     /// Undoes these entries, last first so that a chain unwinds in the order it was made.
@@ -78,7 +78,7 @@ public static class Undo
         var rules = db.Folders().SelectMany(f => f.Rules).ToList();
         foreach (var e in entries.OrderByDescending(x => x.Id))
         {
-            if (e.State == LogState.Info) continue;    // An information entry is passed over, without a refusal.
+            if (e.State == LogEntry.Info) continue;    // An information entry is passed over, without a refusal.
 
             var problem = Problem(e);
             if (problem is not null)
@@ -121,9 +121,9 @@ public static class Undo
                 continue;
             }
 
-            db.SetLogState(e.Id, LogState.Undone,
+            db.SetLogState(e.Id, LogEntry.Undone,
                 "Undone " + DateTime.Now.ToString("d MMM yyyy, HH:mm"));
-            e.State = LogState.Undone;      // The same row, handed back to the ticks in the open <b>Log</b> window.
+            e.State = LogEntry.Undone;      // The same row, handed back to the ticks in the open <b>Log</b> window.
             report.Undone.Add(e);
 
             if ((e.Kind is "move" or "rename" or "recycle") && Facts.Read(e.Src) is { } back)

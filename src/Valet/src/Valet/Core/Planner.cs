@@ -4,24 +4,10 @@ using System.IO;
 using Valet.Platform;
 
 /// <summary>What a rule would do to one file, worked out before anything is done.</summary>
-public sealed class PlanItem
+public sealed partial class PlanItem
 {
-    public string Path { get; set; } = "";
-    public long Size { get; set; }
-    public long Mtime { get; set; }
-    public long FolderId { get; set; }
-    public long RuleId { get; set; }
-    public string RuleName { get; set; } = "";
-    public List<PlannedStep> Steps { get; set; } = new();
-    public bool Auto { get; set; }
-    /// <summary>0 acts now, 1 waits, 2 cannot, 3 is left where it is.</summary>
-    public int Verdict { get; set; }
-    public string Reason { get; set; } = "";
-    /// <summary>When Verdict is 1, the moment it should act.</summary>
-    public DateTime DueUtc { get; set; }
-
     public string Display() => Steps.Count == 0 ? "Nothing would be done."
-        : string.Join("  →  ", Steps.Select(s => s.Display()));
+        : string.Join("  →  ", Steps.Select(s => Describe.Planned(s)));
 }
 
 /// <summary>

@@ -47,7 +47,7 @@ public sealed class HelpPage : PageBase
     private static FrameworkElement FromTable()
     {
         var table = new Table(("Piece", 1.4, false), ("What it becomes", 3, false));
-        table.SetRows(Template.Tokens.Select(t => new[] { t.Token, t.Meaning }).ToList(), null, "Nothing to show yet.");
+        table.SetRows(Template.Tokens.Select(t => new[] { t.token, t.says }).ToList(), null, "Nothing to show yet.");
         return table;
     }
 }

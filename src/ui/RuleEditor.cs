@@ -261,7 +261,7 @@ internal sealed class ConditionRow : WrapPanel
         switch (_c.Kind)
         {
             case "kind":
-                Children.Add(RowKit.Pick(Valet.Core.Kinds.All.Select(k => (k.Id, k.Name)).ToArray(), _c.Text, v => _c.Text = v, 190));
+                Children.Add(RowKit.Pick(Valet.Core.Kinds.All.Select(k => (k.Key, k.Name)).ToArray(), _c.Text, v => _c.Text = v, 190));
                 break;
             case "ext":
                 Children.Add(RowKit.Box(_c.Text, 260, v => _c.Text = v, "One or more extensions, separated by commas: pdf, docx"));

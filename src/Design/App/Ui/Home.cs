@@ -81,7 +81,7 @@ public sealed class HomePage : PageBase
 		_banners.Visibility = _banners.Children.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
 
 		var now = Fmt.NowMs;
-		var (week, wbytes, busiest, busiestN) = db.Week(now - MLog.DayMs * 7, now + 1000);
+		var (week, wbytes, busiest, busiestN) = db.Week(now - 86400000L * 7, now + 1000);
 		_today.Set(Fmt.Count(App.Today, "action", "actions"));
 		_week.Set(Fmt.Count(week, "file", "files"));
 		_binned.Set(wbytes > 0 ? Fmt.Size(wbytes) : "Nothing");
@@ -143,7 +143,7 @@ public sealed class HomePage : PageBase
 		var paths = list.Select(p => p.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);
 		var dlg = new PreviewWindow("What “" + list[0].RuleName + "” wants to do",
 			"These files matched the rule. Nothing has been done yet; \"Run now\" does exactly what is listed.",
-			() => App.Engine.Survey(folder, list[0].RuleId, paths, checkFilters: false));
+			() => App.Engine.Survey(folder, list[0].RuleId, paths, ignoreHandled: false));
 		dlg.ShowDialog();
 		App.Bump();
 	}

@@ -1,8 +1,6 @@
-using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using Microsoft.Win32;
 using Valet.Core;
 
 namespace Valet.Ui;
@@ -74,20 +72,6 @@ public sealed class MainWindow : Window
 
     void Export()
     {
-        var dlg = new SaveFileDialog
-        {
-            Title = "Export rules",
-            FileName = $"Valet rules {DateTime.Now:yyyy-MM-dd}",
-            DefaultExt = ".valetrules",
-            Filter = "Valet rules|*.valetrules",
-        };
-        if (dlg.ShowDialog(this) != true) return;
-        try
-        {
-            var n = RuleFile.Export(App.Data.Folders(), dlg.FileName);
-            MessageBox.Show(this, Fmt.Count(n, "rule", "rules") + " saved to " + dlg.FileName + ".", "Valet");
-        }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
-        { MessageBox.Show(this, "Could not save there: " + e.Message, "Valet"); }
+        if (SettingsPage.ExportRules(this) is { } said) Flow.Inform("Export rules", said.Text);
     }
 }

@@ -94,6 +94,12 @@ public sealed class SettingsPage : PageBase
 
     void Export()
     {
+        if (ExportRules(Window.GetWindow(this)) is { } said) Say(said.Text, said.Problem);
+    }
+
+    /// <summary>Asks where, writes every folder's rules there, and says how it went. The locked window exports with it too.</summary>
+    internal static (string Text, bool Problem)? ExportRules(Window? owner)
+    {
         var dlg = new SaveFileDialog
         {
             Title = "Export rules",
@@ -101,13 +107,13 @@ public sealed class SettingsPage : PageBase
             DefaultExt = ".valetrules",
             Filter = "Valet rules|*.valetrules",
         };
-        if (dlg.ShowDialog(Window.GetWindow(this)) != true) return;
+        if (dlg.ShowDialog(owner) != true) return null;
         try
         {
             var n = RuleFile.Export(App.Data.Folders(), dlg.FileName);
-            Say(Fmt.Count(n, "rule", "rules") + " saved to " + dlg.FileName + ".");
+            return (Fmt.Count(n, "rule", "rules") + " saved to " + dlg.FileName + ".", false);
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Say("Could not save there: " + ex.Message, true); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return ("Could not save there: " + ex.Message, true); }
     }
 
     void Import()

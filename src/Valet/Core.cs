@@ -406,9 +406,9 @@ CREATE TABLE IF NOT EXISTS state (key TEXT PRIMARY KEY, value TEXT NOT NULL);");
                 return false;
 
             // ON CONFLICT updates in place rather than replacing the row, so the row keeps its id and its place
-            // in the list.
-            Exec(@"INSERT INTO pending (ts, kind, folder_id, rule_id, rule_name, path, size, mtime, summary) VALUES (@t, @k, @f, @r, @n, @p, @s, @m, @y)
-ON CONFLICT(path, rule_id) DO UPDATE SET ts = excluded.ts, kind = excluded.kind, size = excluded.size, mtime = excluded.mtime, summary = excluded.summary, rule_name = excluded.rule_name",
+            // in the list. The id goes back to the Pending, so that what the engine hands on can be answered.
+            p.Id = Scalar(@"INSERT INTO pending (ts, kind, folder_id, rule_id, rule_name, path, size, mtime, summary) VALUES (@t, @k, @f, @r, @n, @p, @s, @m, @y)
+ON CONFLICT(path, rule_id) DO UPDATE SET ts = excluded.ts, kind = excluded.kind, size = excluded.size, mtime = excluded.mtime, summary = excluded.summary, rule_name = excluded.rule_name RETURNING id",
                 ("@t", p.Ts), ("@k", p.Kind), ("@f", p.FolderId), ("@r", p.RuleId), ("@n", p.RuleName), ("@p", p.Path), ("@s", p.Size), ("@m", p.Mtime), ("@y", p.Summary));
             return true;
         }

@@ -24,9 +24,9 @@ public sealed class DecisionTests
         Assert.True(File.Exists(yes) && File.Exists(no));
         Assert.Equal(2, asked.Count);
         Assert.Equal(2, b.Db.PendingCount());
-        var pending = b.Db.PendingAll();
-        b.Engine.ApplyPending(pending.Where(p => p.Path == yes));
-        b.Engine.SkipPending(pending.Where(p => p.Path == no));
+        // Answered with what Engine.Asked handed on, as the notification's Apply and Skip do.
+        b.Engine.ApplyPending(asked.Where(p => p.Path == yes));
+        b.Engine.SkipPending(asked.Where(p => p.Path == no));
         b.Step();
 
         Assert.True(File.Exists(b.Out("Kept", "yes.txt")));

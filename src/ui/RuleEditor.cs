@@ -53,13 +53,14 @@ public sealed class RuleEditor : Dialog
         _how.SetOptions(new[] { ("Ask me first, then do it", (Brush?)null), ("Do it automatically", null) }, rule.Auto ? 1 : 0);
 
         _conditions = new StackPanel();
-        foreach (var c in rule.Conditions) AddCondition(c);
+        // The rows get copies, so that _rule stays as it was opened and Save can tell what changed.
+        foreach (var c in rule.Conditions) AddCondition(c.Clone());
 
         var add = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 0) };
         add.Children.Add(Kit.Link("  Add a condition", "\uE710", AddNewCondition));
 
         _steps = new StackPanel();
-        foreach (var s in rule.Steps) AddStep(s);
+        foreach (var s in rule.Steps) AddStep(s.Clone());
 
         var addStep = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 0) };
         addStep.Children.Add(Kit.Link("  Add an action", "\uE710", AddNewStep));
@@ -186,8 +187,11 @@ internal static class RowKit
     public static Picker Pick((string Value, string Text)[] options, string current, Action<string> set, double width)
     {
         var picker = new Picker(width) { Margin = new Thickness(0, 0, 8, 6) };
-        var at = Math.Max(0, Array.FindIndex(options, o => o.Value == current));
-        picker.SetOptions(options.Select(o => (o.Text, (Brush?)null)), at);
+        var at = Array.FindIndex(options, o => o.Value == current);
+        // A value that is none of the options shows as the first one, so the rule is given that one: what is on the
+        // screen is what it holds. Once the row is built, since some of these build the row again.
+        if (at < 0) picker.Dispatcher.BeginInvoke(() => set(options[0].Value));
+        picker.SetOptions(options.Select(o => (o.Text, (Brush?)null)), Math.Max(0, at));
         picker.Picked += i => set(options[i].Value);
         return picker;
     }

@@ -1,7 +1,9 @@
 // A stand-in for Mint.Client, the maker's client for the Mintmark licence and update server, which cannot be
 // reached from here. It has only what Valet calls. Its licence server always refuses: activation never succeeds,
 // a check is unreachable, deactivation fails, and an update check or download throws MintUnreachableException.
-// What it does keep is the 14-day trial, counted from the first start in the licence folder it is given.
+// What it does keep is the 14-day trial, counted from the first start ever. That start and the latest time seen are
+// kept per user in a folder of the client's own under the local application data, outside any data folder, so a new
+// data folder does not begin the trial again; a clock earlier than the latest time seen was set back, and ends it.
 using System.Globalization;
 
 namespace Mint.Client;
@@ -19,7 +21,8 @@ public sealed record MintLicence(DateTimeOffset UpdatesUntil, DateTimeOffset? Of
 /// </summary>
 public sealed record LicenceStatus(DateTimeOffset TrialEnds, bool LicenceFileRejected)
 {
-    public LicenceState State => DateTimeOffset.UtcNow < TrialEnds ? LicenceState.Trial : LicenceState.TrialEnded;
+    public LicenceState State => DateTimeOffset.UtcNow is var now && now < TrialEnds && MintClient.Saw(now)
+        ? LicenceState.Trial : LicenceState.TrialEnded;
 
     public bool CanRun => State == LicenceState.Trial;
 
@@ -48,23 +51,48 @@ public sealed class MintClient
 {
     static readonly TimeSpan TrialLength = TimeSpan.FromDays(14);
 
+    // The user's own, not a data folder's.
+    static readonly string Own = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Mint.Client");
+    static readonly string SeenFile = Path.Combine(Own, "seen");
+    static readonly object Gate = new();
+    static DateTimeOffset _seen, _kept;
+
     public LicenceStatus Status { get; }
 
     public MintClient(string licenceDir)
     {
         Directory.CreateDirectory(licenceDir);
-        var file = Path.Combine(licenceDir, "trial");
+        Directory.CreateDirectory(Own);
+        var file = Path.Combine(Own, "trial");
         var now = DateTimeOffset.UtcNow;
-        if (!File.Exists(file)) File.WriteAllText(file, now.ToString("o", CultureInfo.InvariantCulture));
+        if (!File.Exists(file)) File.WriteAllText(file, Stamp(now));
+        lock (Gate) _seen = _kept = Read(SeenFile) ?? DateTimeOffset.MinValue;
         // A start that cannot be read, or one in the future, means the file or the clock was changed:
         // the trial is over then, not begun again.
-        var ends = DateTimeOffset.TryParse(File.ReadAllText(file).Trim(), CultureInfo.InvariantCulture,
-                       DateTimeStyles.RoundtripKind, out var began) && began <= now
-            ? began + TrialLength
-            : DateTimeOffset.MinValue;
+        var ends = Read(file) is { } began && began <= now ? began + TrialLength : DateTimeOffset.MinValue;
         // Only the server can vouch for a licence file, so one found here is not taken on trust.
         Status = new LicenceStatus(ends, File.Exists(Path.Combine(licenceDir, "licence.mint")));
     }
+
+    /// <summary>
+    /// Whether the clock stands at or after the latest time seen, which it then becomes; one before it was set back.
+    /// The status is read often, so the time is written down at most once a minute.
+    /// </summary>
+    internal static bool Saw(DateTimeOffset now)
+    {
+        lock (Gate)
+        {
+            if (now < _seen) return false;
+            _seen = now;
+            if (now - _kept >= TimeSpan.FromMinutes(1)) { File.WriteAllText(SeenFile, Stamp(now)); _kept = now; }
+            return true;
+        }
+    }
+
+    static string Stamp(DateTimeOffset t) => t.ToString("o", CultureInfo.InvariantCulture);
+
+    static DateTimeOffset? Read(string file) => File.Exists(file) && DateTimeOffset.TryParse(File.ReadAllText(file).Trim(),
+        CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var t) ? t : null;
 
     public Task<ActivationResult> ActivateAsync(string key) => Task.FromResult(new ActivationResult(false,
         "The Mintmark licence server could not be reached, so the key was not activated.", Status));

@@ -477,11 +477,11 @@ public sealed class Engine : IDisposable
 
             // ---- 3. Runaway guard -------------------------------------------------------------------------------
             var runawayCap = Math.Max(1, _cfg.RunawayLimit);
-            var now2 = Fmt.NowMs;
+            var nowMs = Fmt.NowMs;
             var already = _db.PendingAll().Where(p => p.Kind == "runaway").Select(p => p.RuleId).ToHashSet();
             foreach (var g in auto.Where(i => i.Auto).GroupBy(i => i.RuleId).ToList())
             {
-                var since = Math.Max(now2 - 60_000, _approved.GetValueOrDefault(g.Key));
+                var since = Math.Max(nowMs - 60_000, _approved.GetValueOrDefault(g.Key));
                 // The runaway guard counts the automatic actions the rule just planned together with the ones it
                 // has already done in the last minute.
                 if (already.Contains(g.Key) || (g.Count() + _db.RuleActionsSince(g.Key, since)) > runawayCap)
@@ -500,9 +500,9 @@ public sealed class Engine : IDisposable
                 {
                     if (_stop || !Allowed()) break;
                     if (Paused) break;
-                    var out_ = Exec.Run(it);
-                    any |= out_.Acted;
-                    if (out_.Retry) Requeue(it.Path);
+                    var o = Exec.Run(it);
+                    any |= o.Acted;
+                    if (o.Retry) Requeue(it.Path);
                 }
             }
             finally { Busy = false; }

@@ -108,7 +108,7 @@ public sealed class Executor(Db db)
         var run = db.NextRun();
         var cur = item.Path;
 
-        LogEntry io(string kind, string src, string dst = "", string note = "") => new()
+        LogEntry Entry(string kind, string src, string dst = "", string note = "") => new()
         {
             Run = run, FolderId = item.FolderId, RuleId = item.RuleId, RuleName = item.RuleName,
             Kind = kind, Src = src, Dst = dst, Note = note,
@@ -162,13 +162,13 @@ public sealed class Executor(Db db)
                         catch (Fs.MovedButOriginalLeft left)
                         {
                             // The file is safe at its new place, but the original could not be removed. Log what DID happen.
-                            Done(io("copy", cur, to, left.Message), to);   // Copy-then-delete is what failed, so that is what happened.
+                            Done(Entry("copy", cur, to, left.Message), to);   // Copy-then-delete is what failed, so that is what happened.
                             outcome.Problem = left.Message;
                             stop = true;
                             break;
                         }
 
-                        Done(io(step.Kind, cur, to, step.Note), to);
+                        Done(Entry(step.Kind, cur, to, step.Note), to);
                         if (step.Kind != "copy") cur = to;
                         break;
                     }
@@ -180,7 +180,7 @@ public sealed class Executor(Db db)
                         if (!r.Recycled)
                             throw new LeftAlone(r.Message, andRetry: r.MayRetry, andIgnore: false);
 
-                        var e = io("recycle", cur, "");
+                        var e = Entry("recycle", cur, "");
                         e.BinItem = r.BinItem;
                         e.Size = size;
                         Done(e, null);
@@ -195,7 +195,7 @@ public sealed class Executor(Db db)
                         if (refuse is not null) throw new LeftAlone(refuse, andIgnore: false);
 
                         var (files, bytes) = Fs.Extract(cur, folder);
-                        var e = io("extract", cur, folder, $"{Fmt.Count(files, "file", "files")}, {Fmt.Size(bytes)}");
+                        var e = Entry("extract", cur, folder, $"{Fmt.Count(files, "file", "files")}, {Fmt.Size(bytes)}");
                         e.Size = bytes;
                         Done(e, null);
                         break;
@@ -204,19 +204,19 @@ public sealed class Executor(Db db)
                     // These change nothing on the disk, so they are recorded as information and never fed to <b>Undo</b>.
                     case "open":
                         Launcher(cur);
-                        db.AddLog(Info(io("open", cur, "")));
+                        db.AddLog(Info(Entry("open", cur, "")));
                         outcome.Acted = true;
                         break;
 
                     case "reveal":
                         Launcher(Path.GetDirectoryName(cur)!);
-                        db.AddLog(Info(io("reveal", cur, "")));
+                        db.AddLog(Info(Entry("reveal", cur, "")));
                         outcome.Acted = true;
                         break;
 
                     case "toast":
                         Toast?.Invoke(item.RuleName, step.Text);
-                        db.AddLog(Info(io("toast", cur, "", step.Text)));
+                        db.AddLog(Info(Entry("toast", cur, "", step.Text)));
                         outcome.Acted = true;
                         break;
 
@@ -227,7 +227,7 @@ public sealed class Executor(Db db)
                             throw new LeftAlone("The program " + step.Text + " could not be started: " + ex.Message, andRetry: false, andIgnore: false);
                         }
 
-                        db.AddLog(Info(io("run", cur, "", step.Text)));
+                        db.AddLog(Info(Entry("run", cur, "", step.Text)));
                         outcome.Acted = true;
                         break;
                 }

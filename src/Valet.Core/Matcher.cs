@@ -39,7 +39,7 @@ public static class Matcher
             if (rule.Any && ok) decided = true;
             if (!rule.Any && !ok) decided = false;
         }
-        trace.Results = results.Select(r => r).ToList();
+        trace.Results = results.ToList();
         trace.Matched = rule.Conditions.Count > 0 && (decided ?? !rule.Any);
         return trace;
     }

@@ -4,7 +4,7 @@ namespace Valet.Core;
 /// The two addresses a browser records for a download: the site a file came from, and the page that linked to it.
 ///
 /// <para>
-/// They are kept in the file's alternative data stream, a <i>HostUrl</i> for the site and a <i>ReferrerUrl</i> for the page it was clicked on.
+/// They are kept in the file's alternate data stream, a <i>HostUrl</i> for the site and a <i>ReferrerUrl</i> for the page it was clicked on.
 /// </para>
 /// </summary>
 public sealed record Origin(string Host, string HostUrl, string ReferrerUrl)

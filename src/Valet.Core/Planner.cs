@@ -72,7 +72,7 @@ public sealed class Planner(Db db)
             if (age < delay)
             {
                 var left = TimeSpan.FromSeconds(delay - age);
-                item.Verdict = 1;
+                item.Verdict = PlanItem.Wait;
                 item.DueUtc = DateTime.UtcNow + Clock.Real(left);
                 item.Reason = $"{rule.Name}: matches, and acts once the file has sat for {Fmt.Span(TimeSpan.FromSeconds(delay))} ({Fmt.Span(left)} to go).";
                 report.Rules.Add(new RuleNote(rule, trace, "Matched; waiting out the rule's delay."));
@@ -80,16 +80,16 @@ public sealed class Planner(Db db)
             }
 
             var next = Steps(w, rule, current, trace, overlay, item);
-            if (item.Verdict == 2) { report.Rules.Add(new RuleNote(rule, trace, "Matched, but cannot act: " + item.Reason)); break; }
+            if (item.Verdict == PlanItem.Problem) { report.Rules.Add(new RuleNote(rule, trace, "Matched, but cannot act: " + item.Reason)); break; }
             if (item.Steps.Count > 0 && item.Steps[0].Skip)
             {
-                item.Verdict = 3;
+                item.Verdict = PlanItem.Nothing;
                 item.Reason = rule.Name + ": left where it is, " + item.Steps[0].Note + ".";
                 report.Rules.Add(new RuleNote(rule, trace, "Matched; " + item.Steps[0].Note + ", so the file stays where it is."));
                 break;
             }
 
-            item.Verdict = 0;
+            item.Verdict = PlanItem.Act;
             report.Rules.Add(new RuleNote(rule, trace, rule.Auto ? "Matched." : "Matched; this rule asks first."));
             if (!rule.Continue) break;
             if (next == null) break;   // it was deleted; there is nothing left to match further rules against
@@ -108,7 +108,7 @@ public sealed class Planner(Db db)
         var step = rule.Steps.FirstOrDefault(s => s.Kind is "move" or "copy");
         if (step is null) return null;
         var to = Template.Expand(step.Target, f, null, 0, out _);
-        return to is not null && Path.IsPathFullyQualified(to) ? Paths.Norm(to)! : null;
+        return to is not null && Path.IsPathFullyQualified(to) ? Paths.Norm(to) : null;
     }
 
     /// <summary>Where a move or copy would put the file: a folder, which a tag can change for every file.</summary>
@@ -116,7 +116,7 @@ public sealed class Planner(Db db)
     {
         var raw = Template.Expand(template, f, trace, 0, out problem);
         if (raw is null) return null;
-        try { raw = Paths.Norm(raw)!; }
+        try { raw = Paths.Norm(raw); }
         catch (Exception ex) when (ex is ArgumentException or NotSupportedException or IOException)
         { problem = "The destination is not a valid path."; return null; }
         if (!Path.IsPathFullyQualified(raw)) { problem = "The destination is not a full path."; return null; }
@@ -191,7 +191,7 @@ public sealed class Planner(Db db)
                         foreach (var later in rule.Steps.Skip(i + 1).Where(s => s.Kind == "move"))
                         {
                             var at = Template.Expand(later.Target, here, trace, 0, out _);
-                            if (at is not null && Path.IsPathFullyQualified(at)) intoFolders.Add(Paths.Norm(at)!);
+                            if (at is not null && Path.IsPathFullyQualified(at)) intoFolders.Add(Paths.Norm(at));
                         }
 
                     for (var n = 1; n < 100000; n++)
@@ -293,7 +293,7 @@ public sealed class Planner(Db db)
 
         Facts? Fail(string why)
         {
-            item.Verdict = 2;
+            item.Verdict = PlanItem.Problem;
             item.Reason = rule.Name + ": " + why;
             item.Steps.Clear();
             return f;

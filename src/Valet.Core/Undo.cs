@@ -93,17 +93,17 @@ public static class Undo
                 {
                     case "move":
                     case "rename":
-                        Fs.Move(e.Dst!, e.Src);
+                        Fs.Move(e.Dst, e.Src);
                         break;
 
                     case "recycle":
-                        Recycler.Restore(e.BinItem!, e.Src);
+                        Recycler.Restore(e.BinItem, e.Src);
                         break;
 
                     case "copy":
                     case "extract":
                     {
-                        var r = Recycler.Send(e.Dst!);
+                        var r = Recycler.Send(e.Dst);
                         if (!r.Recycled) throw new LeftAlone(r.Message, andIgnore: false);
                         break;
                     }

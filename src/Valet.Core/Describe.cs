@@ -112,8 +112,8 @@ public static class Describe
         string does = r.Steps.Count == 0
             ? "do nothing yet"
             : string.Join(", then ", r.Steps.Select(Step));
-        string when_ = r.DelaySeconds > 0 ? ", after it has sat for " + Fmt.Span(System.TimeSpan.FromSeconds(r.DelaySeconds)) : "";
-        return $"If a file {when}: {does}{when_}.";
+        string delay = r.DelaySeconds > 0 ? ", after it has sat for " + Fmt.Span(System.TimeSpan.FromSeconds(r.DelaySeconds)) : "";
+        return $"If a file {when}: {does}{delay}.";
     }
 
     /// <summary>The word for what a step did.</summary>

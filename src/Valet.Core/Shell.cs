@@ -10,14 +10,14 @@ static class Shell
     [ComImport, Guid("947aab5f-0a5c-4c13-b4d6-4bf7836fc9f8"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     interface IFileOperation
     {
-        void Advise(ISink sink, out uint cookie);
+        void Advise(IFileOperationProgressSink sink, out uint cookie);
         void Unadvise(uint cookie);
         void SetOperationFlags(uint flags);
         // Slots that are never called, declared only so that the ones that are fall where the shell has them.
         void SetProgressMessage(); void SetProgressDialog(); void SetProperties(); void SetOwnerWindow();
         void ApplyPropertiesToItem(); void ApplyPropertiesToItems(); void RenameItem(); void RenameItems();
         void MoveItem(); void MoveItems(); void CopyItem(); void CopyItems();
-        void DeleteItem(nint item, ISink? sink);
+        void DeleteItem(nint item, IFileOperationProgressSink? sink);
         void DeleteItems(); void NewItem();
         [PreserveSig] int PerformOperations();
         void GetAnyOperationsAborted(out int aborted);
@@ -25,7 +25,7 @@ static class Shell
 
     /// <summary>What the shell tells of each step; only the one before a delete matters here.</summary>
     [ComImport, Guid("04b0f1a7-9490-44bc-96e1-4296a31252e2"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    interface ISink
+    interface IFileOperationProgressSink
     {
         [PreserveSig] int StartOperations();
         [PreserveSig] int FinishOperations(int result);
@@ -50,7 +50,7 @@ static class Shell
     /// because it would then delete it for good without asking.
     /// </summary>
     [ComVisible(true)]
-    sealed class Sink : ISink
+    sealed class Sink : IFileOperationProgressSink
     {
         const uint RecycleIfPossible = 0x80;
         internal bool WouldDestroy;

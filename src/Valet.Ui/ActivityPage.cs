@@ -91,8 +91,8 @@ public sealed class ActivityPage : PageBase
             void Put(UIElement el, int col) { if (el is FrameworkElement f) { f.VerticalAlignment = VerticalAlignment.Top; f.Margin = new Thickness(col == 0 ? 0 : 10, 0, 0, 0); } Grid.SetColumn(el, col); grid.Children.Add(el); }
 
             Put(Kit.T(Fmt.When(e.Ts), 12.5, Kit.Dim), 0);
-            Put(Kit.Tag(HomePage.What(e), e.State == 2 ? Kit.Watch : e.State == 1 ? Kit.Grey
-                        : e.Kind == "recycle" ? Kit.Bad : e.State == 3 ? Kit.Grey : Kit.Accent), 1);
+            Put(Kit.Tag(HomePage.What(e), e.State == LogEntry.Problem ? Kit.Watch : e.State == LogEntry.Undone ? Kit.Grey
+                        : e.Kind == "recycle" ? Kit.Bad : e.State == LogEntry.Info ? Kit.Grey : Kit.Accent), 1);
             // What it did on one line and the place on the next: "moved" and a whole path
             // in one sentence left the path overlapping the rule next to it.
             var where = e.Kind switch
@@ -104,7 +104,7 @@ public sealed class ActivityPage : PageBase
             };
             if (e.Note.Length > 0) where += "\n" + e.Note;
             Put(Kit.Stack(2, Kit.T(Path.GetFileName(e.Src), 13, Kit.Fg, true),
-                             Kit.T(where, 12, e.State == 2 ? Kit.Watch : Kit.Dim,
+                             Kit.T(where, 12, e.State == LogEntry.Problem ? Kit.Watch : Kit.Dim,
                                    italic: true)), 2);
             Put(Kit.T(e.RuleName, 12.5, Kit.Dim, italic: true), 3);
             if (e.Undoable)

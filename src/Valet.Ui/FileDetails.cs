@@ -43,7 +43,7 @@ public sealed class FileDetails : Dialog
                                         "is done to it until it is run from a preview.", Kit.Accent));
         if (report.Rules.Count > 0)
             body.Children.Add(Kit.Title("The rules, in the order they are tried",
-                report.Rules.Select(n => (UIElement)RuleNoteView(n)).ToArray()));
+                report.Rules.Select(n => RuleNoteView(n)).ToArray()));
         body.Children.Add(Kit.Title("What Valet would do", Kit.T(report.Verdict, 13, Kit.Fg)));
 
         Add(body, 0);

@@ -36,7 +36,7 @@ public sealed class HelpPage : PageBase
                 P("A rule about partial downloads only ever acts on one that has lain untouched for at least a day."))),
             Kit.Titled("Pieces for destinations and names", Kit.Stack(10,
                 P("Type them in a destination or a new name, or use \"Pieces\" beside the box. A piece that has no value for a file (no website on record, no date taken) means the rule leaves that file and says why."),
-                FromTable())),
+                PieceTable())),
             Kit.Titled("From the command line", Kit.Stack(6,
                 P("Valet.exe --run-now        look over every watched folder now"),
                 P("Valet.exe --pause 60       pause for that many minutes;  --resume  ends the pause"),
@@ -44,7 +44,7 @@ public sealed class HelpPage : PageBase
                 P("Valet.exe --quit           finish what it is doing and close"))));
     }
 
-    private static FrameworkElement FromTable()
+    private static FrameworkElement PieceTable()
     {
         var table = new Table(("Piece", 1.4, false), ("What it becomes", 3, false));
         table.SetRows(Template.Tokens.Select(t => new[] { t.token, t.says }).ToList(), null, "Nothing to show yet.");

@@ -119,8 +119,8 @@ public sealed class HomePage : PageBase
 
 		var latest = db.LogSearch("", "", "", 0, long.MaxValue, 8);
 		_recent.SetRows(latest.Select(e => new[] { Fmt.When(e.Ts), What(e), System.IO.Path.GetFileName(e.Src), e.RuleName }).ToList(),
-			(r, c) => c == 1 && latest[r].State == 2 ? Kit.Watch
-				: c == 1 && latest[r].State == 1 ? Kit.Faint : null,
+			(r, c) => c == 1 && latest[r].State == LogEntry.Problem ? Kit.Watch
+				: c == 1 && latest[r].State == LogEntry.Undone ? Kit.Faint : null,
 			"Nothing yet. When Valet handles a file, it shows here.");
 	}
 
@@ -132,8 +132,8 @@ public sealed class HomePage : PageBase
 
 	private static FrameworkElement Spacer() => new Border { Width = 10 };
 
-	public static string What(LogEntry e) => e.State == 2 ? "Problem"
-		: Describe.Action(e.Kind) + (e.State == 1 ? " (undone)" : "");
+	public static string What(LogEntry e) => e.State == LogEntry.Problem ? "Problem"
+		: Describe.Action(e.Kind) + (e.State == LogEntry.Undone ? " (undone)" : "");
 
 	/// <summary>Opens the preview for one group of waiting files.</summary>
 	private static void ReviewPending(List<Pending> list)

@@ -34,8 +34,7 @@ internal sealed class StepRow : WrapPanel
         bool pieces = folder || _s.Kind is "rename" or "toast";
         if (folder || _s.Kind is "rename" or "toast" or "run")
         {
-            var target = _s.Target;
-            var box = RowKit.Box(target, _s.Kind is "rename" ? 280 : 330, v => _s.Target = v,
+            var box = RowKit.Box(_s.Target, _s.Kind is "rename" ? 280 : 330, v => _s.Target = v,
                 _s.Kind switch
                 {
                     "rename" => "The new name without the extension, which is always kept. Add {counter} to keep several files apart.",
@@ -52,8 +51,8 @@ internal sealed class StepRow : WrapPanel
                 {
                     if (_s.Kind == "run")
                     {
-                        var popen = new Microsoft.Win32.OpenFileDialog { Title = "Program to run", Filter = "Programs|*.exe;*.bat;*.cmd|All files|*.*" };
-                        if (popen.ShowDialog(Window.GetWindow(this)) == true) box.Text = popen.FileName;
+                        var program = new Microsoft.Win32.OpenFileDialog { Title = "Program to run", Filter = "Programs|*.exe;*.bat;*.cmd|All files|*.*" };
+                        if (program.ShowDialog(Window.GetWindow(this)) == true) box.Text = program.FileName;
                     }
                     else
                     {

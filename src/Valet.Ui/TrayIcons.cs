@@ -79,9 +79,9 @@ public sealed class TrayIcons : IDisposable
                     g.FillPath(fill, path);
                 }
                 using var font = new Font("Segoe UI", badge.Length > 2 ? 8.5f : 10.5f, FontStyle.Bold, GraphicsUnit.Pixel);
-                using var white = new SolidBrush(asking ? Color.Black : Color.White);
+                using var ink = new SolidBrush(asking ? Color.Black : Color.White);
                 using var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
-                g.DrawString(badge, font, white, new RectangleF(r.X, r.Y, r.Width, r.Height + 1), sf);
+                g.DrawString(badge, font, ink, new RectangleF(r.X, r.Y, r.Width, r.Height + 1), sf);
             }
         }
         var h = bmp.GetHicon();

@@ -152,10 +152,11 @@ public sealed class Engine : IDisposable
             foreach (var f in wanted.Values)
             {
                 if (_watchers.ContainsKey(f.Id)) continue;
+                FileSystemWatcher? w = null;
                 try
                 {
                     if (!Directory.Exists(f.Path)) continue;
-                    var w = new FileSystemWatcher(f.Path)
+                    w = new FileSystemWatcher(f.Path)
                     {
                         IncludeSubdirectories = f.Subfolders,
                         InternalBufferSize = 64 * 1024,
@@ -170,7 +171,7 @@ public sealed class Engine : IDisposable
                     _watchers[f.Id] = w;
                 }
                 catch (Exception e) when (e is IOException or ArgumentException or UnauthorizedAccessException)
-                { Log.Write($"Could not watch {f.Path}: {e.Message}"); }
+                { w?.Dispose(); Log.Write($"Could not watch {f.Path}: {e.Message}"); }
             }
         }
     }

@@ -173,8 +173,14 @@ public sealed class Facts
         if (db.CachedText(Real, Size, Mtime) is { } known) return known;
         string text;
         try { text = ReadText(Real, Ext.ToLowerInvariant()).ToLowerInvariant(); }
-        // A damaged document has no text to offer, whatever its reader throws.
-        catch (Exception e) { Log.Write($"Could not read the text of {Real}: {e.Message}"); text = ""; }
+        // A damaged document has no text to offer, whatever its reader throws. One that another program has open
+        // for a moment is read again next time rather than remembered as empty.
+        catch (Exception e)
+        {
+            Log.Write($"Could not read the text of {Real}: {e.Message}");
+            if (e is IOException or UnauthorizedAccessException) return "";
+            text = "";
+        }
         db.CacheText(Real, Size, Mtime, text);
         return text;
     }

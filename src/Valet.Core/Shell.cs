@@ -97,7 +97,9 @@ static class Shell
         t.Start();
         t.Join();
         if (failed is not null) throw failed is COMException c ? new IOException($"Windows refused (error 0x{c.HResult:X8}).") : failed;
-        return Find(path) ?? "";
+        // The file is gone by now, so a bin that cannot be searched only means it cannot be found there.
+        try { return Find(path) ?? ""; }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return ""; }
     }
 
     static void Delete(string path)

@@ -21,9 +21,12 @@ public sealed class ConditionTests
         pdf.AddPage(PageSize.A4).AddText("Your Invoice number 42", 12, new PdfPoint(25, 700), pdf.AddStandard14Font(Standard14Font.Helvetica));
         File.WriteAllBytes(Path.Combine(b.In, "bill.pdf"), pdf.Build());
         File.SetLastWriteTimeUtc(Path.Combine(b.In, "bill.pdf"), DateTime.UtcNow.AddHours(-1));
-        b.File("mail.txt", "Please pay the INVOICE.");
+        var mail = b.File("mail.txt", "Please pay the INVOICE.");
         b.File("other.txt", "Nothing to see.");
 
+        // Another program holding the mail open for a moment does not leave it unreadable for good.
+        using (new FileStream(mail, FileMode.Open, FileAccess.Read, FileShare.None)) b.Step();
+        Assert.True(File.Exists(mail));
         b.Step();
 
         Assert.Equal(["bill.pdf", "mail.txt"], Directory.GetFiles(b.Out("Invoices")).Select(Path.GetFileName).Order());
